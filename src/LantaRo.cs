@@ -88,7 +88,7 @@ public sealed class LantaRo : ServiceBase {
                             Startup info = new Startup();
                             info.cb = Marshal.SizeOf(typeof(Startup));
                             info.desktop = "winsta0\\default";
-                            bool startupVisible = !visible && !launchedSessions.Contains(session.id);
+                            bool startupVisible = visible && !launchedSessions.Contains(session.id);
                             StringBuilder command = new StringBuilder("\"" + exe + "\" --service-worker" + (startupVisible ? " --startup-visible" : ""));
                             ProcessInfo info2;
                             if (CreateProcessAsUser(token, exe, command, IntPtr.Zero, IntPtr.Zero, false, 0x08000400, environment, Path.GetDirectoryName(exe), ref info, out info2)) {
